@@ -2461,7 +2461,7 @@ public sealed class ServerHost : IDisposable
         var normal = Vector3.Zero;
         // Looks for ground starting 1.5 units above the saved feet and up to 4 units down; with
         // nothing there the save is ignored.
-        if (!zone.World.Collision.GroundBelow(saved.X, saved.Z, saved.Y + 1.5f, 4f, ref floor, ref normal)) return null;
+        if (!zone.World.Collision.GroundBelow(saved.X, saved.Z, saved.Y + 1.5f, 4f, out floor, out normal)) return null;
         // Placed slightly above the floor found so the character does not start inside it.
         return new Vector3(saved.X, floor + 0.05f, saved.Z);
     }
@@ -2483,7 +2483,7 @@ public sealed class ServerHost : IDisposable
         var normal = Vector3.Zero;
         // Searches from 3 units above the portal down 10 units; with no ground found the height
         // stays at the portal's.
-        if (zone.World.Collision.GroundBelow(at.X, at.Z, portal.Y + 3f, 10f, ref ground, ref normal)) at.Y = ground;
+        if (zone.World.Collision.GroundBelow(at.X, at.Z, portal.Y + 3f, 10f, out ground, out normal)) at.Y = ground;
         return at;
     }
 
