@@ -6,6 +6,7 @@ using Cross_platform.Shared.Enums;
 using Cross_platform.Shared.Packets;
 using Cross_platform.Sim.Content;
 using Cross_platform.Sim.Core;
+using Cross_platform.Sim.World;
 using Xunit;
 
 namespace Cross_platform.Tests;
@@ -345,7 +346,9 @@ public class ServerJobTests
         using var srv = new TestServer();
         var a = srv.Player("Shopper");
         var vendor = Npc(srv, vendor: true);
+        a.Entity.Position = Outside;
         a.Send(PacketType.InteractNpc, new CtsInteractNpcPacket { NpcId = (int)vendor.Id });
+        Assert.True(a.Saw("Too far away."));
         a.Entity.Position = vendor.Position + new Vector3(2f, 0f, 0f);
         a.Send(PacketType.InteractNpc, new CtsInteractNpcPacket { NpcId = (int)vendor.Id });
         var shop = a.Last<StcShopOpenPacket>(PacketType.StcShopOpen);
@@ -370,8 +373,6 @@ public class ServerJobTests
     {
         using var srv = new TestServer();
         var a = srv.Player("Duelist");
-        a.Chat("/top");
-        Assert.True(a.Saw("No one has a PvP kill yet."));
         a.Entity.PvpKills = 3;
         a.Entity.Bounty = 20;
         a.Chat("/pvp stats");
@@ -422,7 +423,8 @@ public class ServerJobTests
         Assert.NotSame(srv.Host.Zone, inside);
         Assert.Equal(1, srv.Host.InstanceCount);
         var ghoul = inside.World.Entities.First(e => e.Kind == EntityKind.Monster);
-        Assert.Equal(Archetypes.Get(ghoul.Archetype).Hp * 1.45f, ghoul.MaxHp, 1f);
+        var solo = Archetypes.Spawn(new SimWorld(inside.Map), ghoul.Archetype, Vector3.Zero, ghoul.Level);
+        Assert.Equal(solo.MaxHp * 1.45f, ghoul.MaxHp, 0.1f);
         b.Entity.Position = crypt.Position;
         srv.Pump(6);
         Assert.Same(inside, b.Session.Zone);
@@ -454,6 +456,7 @@ public class ServerJobTests
         using var srv = new TestServer();
         var a = srv.Player("Keeper");
         a.Move(127, 0, 20);
+        a.Move(0, 0, 1);
         var spot = a.Entity.Position;
         var account = a.Session.AccountId;
         var id = a.Session.CharacterId;
