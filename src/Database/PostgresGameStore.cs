@@ -70,6 +70,16 @@ internal static class PgArgs
         foreach (object a in args) { cmd.Parameters.Add(new NpgsqlParameter { Value = a ?? DBNull.Value }); }
         return cmd;
     }
+
+    /// <summary>Every row a query returns, each made into a <typeparamref name="T"/>.</summary>
+    public static List<T> Rows<T>(this NpgsqlDataSource ds, string sql, Func<NpgsqlDataReader, T> map, params object[] args)
+    {
+        var list = new List<T>();
+        using NpgsqlCommand cmd = ds.CreateCommand(sql).With(args);
+        using NpgsqlDataReader r = cmd.ExecuteReader();
+        while (r.Read()) { list.Add(map(r)); }
+        return list;
+    }
 }
 
 /// <summary>
@@ -220,36 +230,21 @@ public sealed class PostgresCharacterStore : ICharacterStore
         return found.Count > 0 ? found[0] : null;
     }
 
-    private List<AccountModel> Accounts(string sql, params object[] args)
-    {
-        var list = new List<AccountModel>();
-        using NpgsqlCommand cmd = _ds.CreateCommand(sql).With(args);
-        using NpgsqlDataReader r = cmd.ExecuteReader();
-        while (r.Read())
+    private List<AccountModel> Accounts(string sql, params object[] args) =>
+        _ds.Rows(sql, r => new AccountModel
         {
-            list.Add(new AccountModel
-            {
-                AccountId = r.GetString(0),
-                Username = r.GetString(1),
-                PasswordHash = r.GetString(2),
-                Created = r.GetDateTime(3),
-                LastLogin = r.IsDBNull(4) ? null : r.GetDateTime(4),
-                CharacterSlots = r.GetInt32(5),
-                Email = r.IsDBNull(6) ? null : r.GetString(6),
-                EmailVerified = r.GetBoolean(7),
-                Flags = r.GetInt32(8),
-                CharacterIds = new List<string>(r.GetFieldValue<string[]>(9)),
-            });
-        }
-        return list;
-    }
+            AccountId = r.GetString(0),
+            Username = r.GetString(1),
+            PasswordHash = r.GetString(2),
+            Created = r.GetDateTime(3),
+            LastLogin = r.IsDBNull(4) ? null : r.GetDateTime(4),
+            CharacterSlots = r.GetInt32(5),
+            Email = r.IsDBNull(6) ? null : r.GetString(6),
+            EmailVerified = r.GetBoolean(7),
+            Flags = r.GetInt32(8),
+            CharacterIds = new List<string>(r.GetFieldValue<string[]>(9)),
+        }, args);
 
-    private List<CharacterFullStateDto> States(string sql, params object[] args)
-    {
-        var list = new List<CharacterFullStateDto>();
-        using NpgsqlCommand cmd = _ds.CreateCommand(sql).With(args);
-        using NpgsqlDataReader r = cmd.ExecuteReader();
-        while (r.Read()) { list.Add(JsonSerializer.Deserialize<CharacterFullStateDto>(r.GetString(0))); }
-        return list;
-    }
+    private List<CharacterFullStateDto> States(string sql, params object[] args) =>
+        _ds.Rows(sql, r => JsonSerializer.Deserialize<CharacterFullStateDto>(r.GetString(0)), args);
 }

@@ -54,24 +54,15 @@ public sealed class PostgresGuildStore : IGuildStore
         return cmd.ExecuteNonQuery();
     }
 
-    private List<GuildModel> Guilds(string sql, params object[] args)
-    {
-        var list = new List<GuildModel>();
-        using NpgsqlCommand cmd = _ds.CreateCommand(sql).With(args);
-        using NpgsqlDataReader r = cmd.ExecuteReader();
-        while (r.Read())
+    private List<GuildModel> Guilds(string sql, params object[] args) =>
+        _ds.Rows(sql, r => new GuildModel
         {
-            list.Add(new GuildModel
-            {
-                GuildId = r.GetString(0),
-                Name = r.GetString(1),
-                LeaderCharacterId = r.GetString(2),
-                Members = JsonSerializer.Deserialize<List<GuildMember>>(r.GetString(3)),
-                CreatedAt = r.GetDateTime(4),
-            });
-        }
-        return list;
-    }
+            GuildId = r.GetString(0),
+            Name = r.GetString(1),
+            LeaderCharacterId = r.GetString(2),
+            Members = JsonSerializer.Deserialize<List<GuildMember>>(r.GetString(3)),
+            CreatedAt = r.GetDateTime(4),
+        }, args);
 }
 
 /// <summary>Bans by account name, one per name ignoring case; an expired ban is ignored.</summary>
@@ -109,23 +100,14 @@ public sealed class PostgresBanStore : IBanStore
     /// <summary>The bans in force; expired ones no longer ban anyone.</summary>
     public IEnumerable<BanList.Ban> All => Bans($"SELECT account, until, reason, banned_by FROM bans WHERE {Live} ORDER BY account");
 
-    private List<BanList.Ban> Bans(string sql, params object[] args)
-    {
-        var list = new List<BanList.Ban>();
-        using NpgsqlCommand cmd = _ds.CreateCommand(sql).With(args);
-        using NpgsqlDataReader r = cmd.ExecuteReader();
-        while (r.Read())
+    private List<BanList.Ban> Bans(string sql, params object[] args) =>
+        _ds.Rows(sql, r => new BanList.Ban
         {
-            list.Add(new BanList.Ban
-            {
-                Account = r.GetString(0),
-                Until = r.IsDBNull(1) ? null : r.GetDateTime(1),
-                Reason = r.GetString(2),
-                By = r.GetString(3),
-            });
-        }
-        return list;
-    }
+            Account = r.GetString(0),
+            Until = r.IsDBNull(1) ? null : r.GetDateTime(1),
+            Reason = r.GetString(2),
+            By = r.GetString(3),
+        }, args);
 }
 
 /// <summary>One audit row per call, stamped by the database.</summary>
