@@ -136,6 +136,11 @@ public class ServerJobTests
     {
         using var srv = new TestServer(cfg => cfg.Admins = new[] { "gm" });
         var gm = srv.Player("gm");
+        var potion = Items.Get("health_potion").Id;
+        gm.Send(PacketType.UseItem, new CtsUseItemPacket { ItemKey = "health_potion" }, ticks: 2);
+        Assert.Equal(4, SimWorld.CountOf(gm.Entity, potion));
+        gm.Send(PacketType.UseItem, new CtsUseItemPacket { ItemKey = "health_potion" }, ticks: 2);
+        Assert.True(gm.Saw("Potions are on cooldown."));
         gm.Chat("/give oak_staff");
         gm.Send(PacketType.EquipItem, new CtsEquipItemPacket { ItemKey = "oak_staff" });
         Assert.True(gm.Saw("Level too low to equip"));

@@ -94,4 +94,23 @@ public class ServerRuleTests
         Assert.False(flood.Link.Connected);
         Assert.Contains(srv.Log, l => l.Contains("kicked for flooding"));
     }
+
+    [Fact]
+    public void Portal_PartyLargerThanTheDungeonAllowsIsRefused()
+    {
+        using var srv = new TestServer();
+        var lead = srv.Player("Lead");
+        foreach (var name in new[] { "M1", "M2", "M3" })
+        {
+            var member = srv.Player(name);
+            lead.Chat("/invite " + name);
+            member.Chat("/accept");
+        }
+        var crypt = srv.Host.Zone.Map.World.DungeonEntrances.First(d => d.Instanced);
+        lead.Entity.Position = crypt.Position;
+        srv.Pump(6);
+        Assert.True(lead.Saw($"At most {crypt.MaxPlayers} players can enter together."));
+        Assert.Same(srv.Host.Zone, lead.Session.Zone);
+        Assert.Equal(0, srv.Host.InstanceCount);
+    }
 }

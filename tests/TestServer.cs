@@ -137,7 +137,7 @@ public sealed class TestClient
         var c = InputCmd.Empty((uint)Session.Zone.World.Tick + 1);
         c.CastSlot = castSlot;
         c.TargetId = target;
-        c.AimPoint = _server.Host.Sessions.First(s => s.Username == Username).Zone.World.Get(target)?.Position ?? Vector3.Zero;
+        c.AimPoint = Session.Zone.World.Get(target)?.Position ?? Vector3.Zero;
         if (itemSlot >= 0) { c.UseItem = true; c.ItemSlot = (byte)itemSlot; }
         Link.Send(Protocol.WriteInputs(_writer, new[] { c }).Span, Channel.Unreliable);
         _server.Pump(ticks);
