@@ -38,13 +38,14 @@ public class ServerStartTests
         client.Start();
         var peer = client.Connect("127.0.0.1", port, "Cross_platform");
         var w = new ByteWriter();
-        T Await<T>(PacketType type)
+        // The newest packet of a type that passes the check, waiting for it.
+        T Await<T>(PacketType type, Func<T, bool> check = null)
         {
             for (var i = 0; i < 500; i++)
             {
                 client.PollEvents();
-                var hit = received.FindLast(d => d[0] == (byte)type);
-                if (hit != null) { received.Clear(); return Protocol.ReadJson<T>(hit); }
+                foreach (var d in received.Where(d => d[0] == (byte)type).Reverse())
+                    if (Protocol.ReadJson<T>(d) is var p && (check == null || check(p))) return p;
                 Thread.Sleep(10);
             }
             throw new TimeoutException(type.ToString());
@@ -60,7 +61,7 @@ public class ServerStartTests
             Send(PacketType.Login, new CtsLoginPacket { ProtocolVersion = 9, Username = "udp", PasswordHash = "pw" });
             Assert.True(Await<StcLoginResultPacket>(PacketType.StcLoginResult).Success);
             Send(PacketType.CreateCharacter, new CtsCreateCharacterPacket { Name = "Udp" });
-            var id = Await<StcCharacterListPacket>(PacketType.StcCharacterList).Characters.Single().CharacterId;
+            var id = Await<StcCharacterListPacket>(PacketType.StcCharacterList, l => l.Characters.Count > 0).Characters.Single().CharacterId;
             Send(PacketType.SelectCharacter, new CtsSelectCharacterPacket { CharacterId = id });
             Assert.Equal("verdant_vale", Await<StcEnterWorldPacket>(PacketType.StcEnterWorld).MapName);
             Await<StcSnapshotPacket>(PacketType.StcSnapshot);
