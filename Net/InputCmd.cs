@@ -37,8 +37,6 @@ public sealed class EntityInfoSent
 
     /// <summary>True the first time for an id (send the info now), false after.</summary>
     public bool MarkSent(uint id) => _sent.Add(id);
-    /// <summary>The entity left the client's view or changed; send its info again next time.</summary>
-    public void Forget(uint id) => _sent.Remove(id);
     /// <summary>New zone or reconnect: the client knows nothing.</summary>
     public void Clear() => _sent.Clear();
 }

@@ -14,8 +14,6 @@ public sealed class BanList : IBanStore
         public DateTime? Until { get; set; }
         public string Reason { get; set; } = "";
         public string By { get; set; } = "";
-
-        public bool Expired => Until is { } u && u <= DateTime.UtcNow;
     }
 
     readonly string _path;
@@ -33,7 +31,7 @@ public sealed class BanList : IBanStore
     /// <summary>The account's ban in force, matched ignoring case; expired bans don't count.</summary>
     public Ban Active(string account)
     {
-        lock (_gate) return _bans.Find(b => !b.Expired && Matches(b, account));
+        lock (_gate) return _bans.Find(b => Live(b) && Matches(b, account));
     }
 
     /// <summary>A new ban replaces any earlier one for the same account.</summary>
@@ -60,8 +58,10 @@ public sealed class BanList : IBanStore
     /// <summary>The bans in force now.</summary>
     public IEnumerable<Ban> All
     {
-        get { lock (_gate) return _bans.Where(b => !b.Expired).ToList(); }
+        get { lock (_gate) return _bans.Where(Live).ToList(); }
     }
+
+    static bool Live(Ban b) => b.Until is not { } u || u > DateTime.UtcNow;
 
     static bool Matches(Ban b, string account) => string.Equals(b.Account, account, StringComparison.OrdinalIgnoreCase);
 

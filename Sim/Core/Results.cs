@@ -1,6 +1,6 @@
 namespace Cross_platform.Sim.Core;
 
-public enum SimEventType { Kill, QuestProgress, AbilityCast, Damage, LevelUp, Revive }
+public enum SimEventType { Kill, QuestProgress, AbilityCast, Damage }
 
 /// <summary>Something that happened in the last step. A is the actor (killer, caster), B the other side (victim, target).</summary>
 public struct SimEvent

@@ -242,7 +242,6 @@ public sealed partial class SimWorld
             e.Level++;
             e.PassivePoints++;
             levelled = true;
-            Events.Add(new SimEvent { Type = SimEventType.LevelUp, A = e.Id, Amount = e.Level });
         }
         if (!levelled) return;
         RefreshStats(e);
@@ -258,7 +257,6 @@ public sealed partial class SimWorld
         e.Yaw = e.HomeYaw;
         e.Hp = e.MaxHp;
         e.Mana = e.MaxMana;
-        Events.Add(new SimEvent { Type = SimEventType.Revive, A = e.Id });
     }
 
     /// <summary>
