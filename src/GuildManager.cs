@@ -24,6 +24,8 @@ public sealed class GuildManager
         // duplicate past the store.
         if (_db.NameTaken(name)) return "That guild name is taken.";
         GuildModel guild = _db.Create(name, s.CharacterId, s.Entity.Name);
+        // Null when another world or thread took the name since the check above.
+        if (guild == null) return "That guild name is taken.";
         SetGuild(s, guild.GuildId);
         return null;
     }

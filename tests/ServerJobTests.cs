@@ -232,6 +232,8 @@ public class ServerJobTests
         Assert.True(a.Saw("Guild \"Night Watch\" founded."));
         b.Chat("/guild create night watch");
         Assert.True(b.Saw("That guild name is taken."));
+        // The store itself refuses a taken name, whoever asks.
+        Assert.Null(new Cross_platform.Server.Database.GuildDatabase(srv.Config.DataDirectory).Create("NIGHT WATCH", "c", "Copycat"));
         a.Chat("/guild invite Recruit");
         Assert.Equal("Night Watch", b.Last<StcInvitePacket>(PacketType.StcInvite).GuildName);
         b.Chat("/guild accept");

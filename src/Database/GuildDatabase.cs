@@ -32,7 +32,7 @@ public sealed class GuildModel
 }
 
 /// <summary>The guild file store. In-memory name index so "is this
-/// name taken" doesn't touch disk.</summary>
+/// name taken" doesn't touch disk; one lock guards it, since the store is called from many threads.</summary>
 public sealed class GuildDatabase : IGuildStore
 {
     /// <summary>A guild's member cap.</summary>
@@ -43,6 +43,7 @@ public sealed class GuildDatabase : IGuildStore
     /// Guild name to id, ignoring case.
     /// </summary>
     private readonly Dictionary<string, string> _nameIndex = new(StringComparer.OrdinalIgnoreCase);
+    private readonly object _gate = new();
 
     public GuildDatabase(string dataDirectory)
     {
@@ -62,7 +63,7 @@ public sealed class GuildDatabase : IGuildStore
     }
 
     /// <summary>Whether a name is already taken. Case-insensitive, per the index's comparer.</summary>
-    public bool NameTaken(string name) => _nameIndex.ContainsKey(name);
+    public bool NameTaken(string name) { lock (_gate) { return _nameIndex.ContainsKey(name); } }
 
     /// <summary>A guild by id, or null.</summary>
     public GuildModel Get(string guildId)
@@ -72,35 +73,49 @@ public sealed class GuildDatabase : IGuildStore
         return ReadJson<GuildModel>(PathFor(guildId));
     }
 
-    /// <summary>Found a new guild with the leader as its first member. Returns the new guild.</summary>
+    /// <summary>Found a new guild with the leader as its first member. Returns the new guild,
+    /// or null when the name is taken.</summary>
     public GuildModel Create(string name, string leaderCharId, string leaderName)
     {
         var g = new GuildModel { Name = name, LeaderCharacterId = leaderCharId };
         g.Members.Add(new GuildMember { CharacterId = leaderCharId, Name = leaderName });
-        Save(g);
+        // Checked and saved under one lock, so two creates can't both win the name.
+        lock (_gate)
+        {
+            if (_nameIndex.ContainsKey(name)) { return null; }
+            Save(g);
+        }
         return g;
     }
 
     public void Save(GuildModel g)
     {
-        WriteJson(PathFor(g.GuildId), g);
-        // The index is updated only after the file write returns.
-        _nameIndex[g.Name] = g.GuildId;
+        lock (_gate)
+        {
+            WriteJson(PathFor(g.GuildId), g);
+            // The index is updated only after the file write returns.
+            _nameIndex[g.Name] = g.GuildId;
+        }
     }
 
     public void Delete(string guildId)
     {
-        GuildModel g = Get(guildId);
-        // The name leaves the index only if the file could still be read. Delete errors are
-        // swallowed.
-        if (g != null) { _nameIndex.Remove(g.Name); }
-        try { File.Delete(PathFor(guildId)); } catch { }
+        lock (_gate)
+        {
+            GuildModel g = Get(guildId);
+            // The name leaves the index only if the file could still be read, and only once it is
+            // gone: a file that can't be deleted keeps its name, as it will after a restart.
+            try { File.Delete(PathFor(guildId)); } catch { return; }
+            if (g != null) { _nameIndex.Remove(g.Name); }
+        }
     }
 
     public IEnumerable<GuildModel> All()
     {
         // Copies the ids first, so a Delete during enumeration doesn't break the loop.
-        foreach (string id in new List<string>(_nameIndex.Values))
+        List<string> ids;
+        lock (_gate) { ids = new List<string>(_nameIndex.Values); }
+        foreach (string id in ids)
         {
             GuildModel g = Get(id);
             if (g != null) { yield return g; }
