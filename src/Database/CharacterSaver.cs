@@ -143,13 +143,14 @@ public sealed class CharacterSaver : IDisposable
             int version;
             lock (_gate)
             {
-                // Returns only once stopping with an empty queue, so anything queued before
-                // Dispose is written first.
+                // Returns once stopping with an empty queue, so anything queued before Dispose is
+                // written first; or once stopping after a failed write, since Dispose has given up
+                // on the store by then.
                 while (_order.Count == 0 && !_stopping)
                 {
                     System.Threading.Monitor.Wait(_gate);
                 }
-                if (_order.Count == 0)
+                if (_order.Count == 0 || (_stopping && attempts > 0))
                 {
                     return;
                 }
