@@ -393,8 +393,8 @@ public sealed class ServerHost : IDisposable
     {
         if (_pendingTickets.Count == 0) return;
         // Only Pump passes wait=true; live ticks fold in whatever has already finished and leave
-        // the rest for a later tick.
-        if (wait) Task.WaitAll(_pendingTickets.Select(p => p.Check).ToArray());
+        // the rest for a later tick. A faulted check is a failed sign-in below, not an error here.
+        if (wait) try { Task.WaitAll(_pendingTickets.Select(p => p.Check).ToArray()); } catch (AggregateException) { }
         for (var i = 0; i < _pendingTickets.Count; i++)
         {
             var (s, task) = _pendingTickets[i];
