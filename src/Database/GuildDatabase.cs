@@ -82,7 +82,7 @@ public sealed class GuildDatabase : IGuildStore
         // Checked and saved under one lock, so two creates can't both win the name.
         lock (_gate)
         {
-            if (_nameIndex.ContainsKey(name)) { return null; }
+            if (NameTaken(name)) { return null; }
             Save(g);
         }
         return g;
